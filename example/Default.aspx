@@ -1,6 +1,6 @@
+<%-- Stands in for the SharePoint page that hosts the web part. --%>
 <%@ Page Language="C#" %>
 <%@ Register Assembly="File_Control_Web_Part" Namespace="File_Control_Web_Part" TagPrefix="fc" %>
-<%-- Stands in for the SharePoint page that hosts the web part. --%>
 <html>
 <body>
 <form runat="server" enctype="multipart/form-data">
