@@ -153,7 +153,7 @@ public class PageTests : IClassFixture<ExampleHost>
 		form.Add(new StringContent(Hidden("__VIEWSTATE")), "__VIEWSTATE");
 		form.Add(new StringContent(Hidden("__EVENTVALIDATION")), "__EVENTVALIDATION");
 		for (int i = 0; i < fields.Length; i += 2)
-			form.Add(new StringContent(fields[i + 1]), "\"" + fields[i] + "\"");
+			form.Add(new StringContent(fields[i + 1]), fields[i]);
 		if (fileName != null)
 		{
 			ByteArrayContent file = new ByteArrayContent(Encoding.ASCII.GetBytes("content"));
