@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text.RegularExpressions;
 using System.Web.UI;
 using Microsoft.SharePoint.WebPartPages;
 using Xunit;
