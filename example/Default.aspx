@@ -4,7 +4,7 @@
 <html>
 <body>
 <form runat="server" enctype="multipart/form-data">
-<fc:FileControl_WebPart id="Files" runat="server" SaveToLocation="/tmp/file-control/" VirtualPathLocation="/docs/" />
+<fc:FileControl_WebPart id="Files" runat="server" SaveToLocation="/tmp/file-control" VirtualPathLocation="/docs/" />
 </form>
 </body>
 </html>

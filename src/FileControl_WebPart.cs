@@ -312,15 +312,19 @@ public class FileControl_WebPart : Microsoft.SharePoint.WebPartPages.WebPart, Mi
 			#endregion
 			
 			#region Save File
-			filePSE.PostedFile.SaveAs(SaveToPath + "\\" + FileOnly);
-			ListItem li = new ListItem(FileOnly, SaveToPath + FileOnly);
+			string SavePath = System.IO.Path.Combine(SaveToPath, FileOnly);
+			filePSE.PostedFile.SaveAs(SavePath);
+			ListItem li = new ListItem(FileOnly, SavePath);
 			lstDocs.Items.Add(li );
 			EnableButtons(false);
-			Add_To_File_Collection(SaveToPath + FileOnly);
+			Add_To_File_Collection(SavePath);
 			#endregion
 			
 		}
-		catch{}
+		catch(Exception ex)
+		{
+			lblError.Text = "Unable to save document.  Please contact admin.  (Error: " + ex.Message.ToString() + ")";
+		}
 	}
 	
 	/// <summary>
@@ -454,7 +458,8 @@ public class FileControl_WebPart : Microsoft.SharePoint.WebPartPages.WebPart, Mi
 	{
 		try
 		{
-			if(filename.ToLower().LastIndexOf(".doc") == -1 && filename.ToLower().LastIndexOf(".pdf") == -1 && filename.ToLower().LastIndexOf(".ppt") == -1 && filename.ToLower().LastIndexOf(".txt") == -1 && filename.ToLower().LastIndexOf(".xls") == -1)
+			int indexOfDot = filename.LastIndexOf(".");
+			if(filename.ToLower().LastIndexOf(".doc") != indexOfDot && filename.ToLower().LastIndexOf(".pdf") != indexOfDot && filename.ToLower().LastIndexOf(".ppt") != indexOfDot && filename.ToLower().LastIndexOf(".txt") != indexOfDot && filename.ToLower().LastIndexOf(".xls") != indexOfDot)
 			{
 				err = "This type of file cannot be uploaded.";
 				return false;
@@ -512,8 +517,8 @@ public class FileControl_WebPart : Microsoft.SharePoint.WebPartPages.WebPart, Mi
 				string[] FileArray = System.IO.Directory.GetFiles(FromDirectory);
 				foreach(string filename in FileArray )
 				{
-					FileGetPath = FromDirectory + System.IO.Path.GetFileName(filename);
-					FileCopyPath = ToDirectory + System.IO.Path.GetFileName(filename);
+					FileGetPath = System.IO.Path.Combine(FromDirectory, System.IO.Path.GetFileName(filename));
+					FileCopyPath = System.IO.Path.Combine(ToDirectory, System.IO.Path.GetFileName(filename));
 					System.IO.File.Copy(FileGetPath,FileCopyPath, true);
 					System.IO.File.Delete(FileGetPath);
 				}

@@ -76,7 +76,7 @@ public class PageTests : IClassFixture<ExampleHost>
 		{
 			Upload(name);
 			Assert.True(File.Exists(SaveFolder + name));
-			Assert.Contains(">" + name + "</option>", page);
+			Assert.Contains("<option value=\"" + SaveFolder + name + "\">" + name + "</option>", page);
 		}
 	}
 
@@ -84,11 +84,14 @@ public class PageTests : IClassFixture<ExampleHost>
 	public void UploadShowsWhyANameIsRefused()
 	{
 		Place("Old.txt");
+		Directory.CreateDirectory(SaveFolder + "Folder.pdf");
 		string[] refused = {
 			"", "No file specified to upload",
 			"setup", "The filename requires a file extension",
 			"bad$name.pdf", "The file name may have a symbol on it.",
 			"tool.exe", "This type of file cannot be uploaded.",
+			"notes.txt.bak", "This type of file cannot be uploaded.",
+			"Folder.pdf", "Unable to save document.",
 			"Old.txt", "This document already exists" };
 		for (int i = 0; i < refused.Length; i += 2)
 		{

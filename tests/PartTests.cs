@@ -35,12 +35,12 @@ public class PartTests
 	public void MoveAllFilesMovesThenFailsOnMissingFolder()
 	{
 		string from = Path.GetTempPath() + Path.GetRandomFileName() + "/";
-		string to = Path.GetTempPath() + Path.GetRandomFileName() + "/";
+		string to = Path.GetTempPath() + Path.GetRandomFileName();
 		Directory.CreateDirectory(from);
 		File.WriteAllText(from + "a.txt", "a");
 		FileControl_WebPart part = new FileControl_WebPart();
 		Assert.True(part.MoveAllFiles(from, to));
-		Assert.Equal("a", File.ReadAllText(to + "a.txt"));
+		Assert.Equal("a", File.ReadAllText(Path.Combine(to, "a.txt")));
 		Assert.False(Directory.Exists(from));
 		Assert.False(part.MoveAllFiles(from, to));
 		Directory.Delete(to, true);
