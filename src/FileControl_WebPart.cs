@@ -436,7 +436,7 @@ public class FileControl_WebPart : Microsoft.SharePoint.WebPartPages.WebPart, Mi
 			{
 				foreach(ListItem li in list.Items)
 				{
-					if(li.Text == filename)
+					if(String.Compare(li.Text, filename, true) == 0)
 					{
 						err = "<li>This document already exists";
 						return false;
@@ -574,10 +574,11 @@ public class FileControl_WebPart : Microsoft.SharePoint.WebPartPages.WebPart, Mi
 		{
 			if(All_Files.Length != 0)
 			{
-				FileInfo = FileInfo.ToLower();
-				All_Files = All_Files.ToLower();
-				All_Files =  All_Files.Replace(FileInfo, "");
-				All_Files = All_Files.Replace(",,", ",");
+				string[] FileArray = All_Files.Split(',');
+				All_Files = "";
+				foreach(string filename in FileArray)
+					if(filename.Length != 0 && String.Compare(filename, FileInfo, true) != 0)
+						Add_To_File_Collection(filename);
 			}
 		}
 		catch(Exception ex)
