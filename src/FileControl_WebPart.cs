@@ -312,7 +312,7 @@ public class FileControl_WebPart : Microsoft.SharePoint.WebPartPages.WebPart, Mi
 			#endregion
 			
 			#region Save File
-			string SavePath = System.IO.Path.Combine(SaveToPath, FileOnly);
+			string SavePath = GetPathInSaveFolder(FileOnly);
 			filePSE.PostedFile.SaveAs(SavePath);
 			ListItem li = new ListItem(FileOnly, SavePath);
 			lstDocs.Items.Add(li );
