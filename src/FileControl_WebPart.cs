@@ -404,20 +404,15 @@ public class FileControl_WebPart : Microsoft.SharePoint.WebPartPages.WebPart, Mi
 			#region Check For Valid File Name
 			filename = filename.Trim();
 
-			int indexOfDot;
-			string FName;
-			FName = filename;
-			indexOfDot = FName.LastIndexOf(".");
+			int indexOfDot = filename.LastIndexOf(".");
 			if (indexOfDot < 0)
 			{	
 				err = "<li>The filename requires a file extension";
 				return false;
 			}
 
-			char curr;
-			foreach (char ch in FName)
+			foreach (char curr in filename)
 			{
-				curr = Convert.ToChar(ch);
 				if (curr.ToString() != "." && curr.ToString() != "-" && curr.ToString() != "_" && curr.ToString() != " " && !Char.IsLetterOrDigit(curr))
 				{
 					err = "<li>Invalid filename.  The file name may have a symbol on it.";
@@ -425,14 +420,14 @@ public class FileControl_WebPart : Microsoft.SharePoint.WebPartPages.WebPart, Mi
 				}
 			}
 
-			if (FName.Length == 0)
+			if (filename.Length == 0)
 			{
 				err = "<li>Invalid filename.";
 				return false;
 			}
 
 			//if Filename already exists, return false
-			if ( FName != "")
+			if ( filename != "")
 			{
 				foreach(ListItem li in list.Items)
 				{
