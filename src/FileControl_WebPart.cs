@@ -512,7 +512,7 @@ public class FileControl_WebPart : Microsoft.SharePoint.WebPartPages.WebPart, Mi
 				string[] FileArray = System.IO.Directory.GetFiles(FromDirectory);
 				foreach(string filename in FileArray )
 				{
-					FileGetPath = System.IO.Path.Combine(FromDirectory, System.IO.Path.GetFileName(filename));
+					FileGetPath = filename;
 					FileCopyPath = System.IO.Path.Combine(ToDirectory, System.IO.Path.GetFileName(filename));
 					System.IO.File.Copy(FileGetPath,FileCopyPath, true);
 					System.IO.File.Delete(FileGetPath);
